@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -8,41 +9,32 @@ using System.Text;
 
 public class ReadingFormTests
 {
-    private const string Token = SessionBoundaryTests.Token;
+    private static readonly string Root = $"/reader/{SessionBoundaryTests.Token}/";
+    private static readonly string Asset = $"/proof-content/{SessionBoundaryTests.Token}/cover.png";
 
-    // A loopback server that answers every path with the page given for it (404 otherwise) and
-    // records what was asked.
+    // A loopback server that answers the reader root with the page, other paths with an empty 200,
+    // and records every path asked for.
     private sealed class Server : IDisposable
     {
-        internal readonly List<string> Requested = new();
-        internal readonly string Root;
+        internal readonly ConcurrentQueue<string> Requested = new();
+        internal readonly string Url = $"http://127.0.0.1:{FreePort()}";
         private readonly HttpListener listener = new();
 
-        internal Server(Dictionary<string, string> pages)
+        internal Server(string page)
         {
-            Root = $"http://127.0.0.1:{FreePort()}/reader/{Token}/";
-            listener.Prefixes.Add(new Uri(Root).GetLeftPart(UriPartial.Authority) + "/");
+            listener.Prefixes.Add(Url + "/");
             listener.Start();
             Task.Run(() =>
             {
                 while (listener.IsListening)
                 {
                     HttpListenerContext context = listener.GetContext();
-                    string path = context.Request.Url.AbsolutePath;
-                    lock (Requested)
-                        Requested.Add(path);
-                    context.Response.StatusCode = pages.ContainsKey(path) ? 200 : 404;
-                    byte[] body = Encoding.UTF8.GetBytes(pages.TryGetValue(path, out string? page) ? page : "");
+                    Requested.Enqueue(context.Request.Url.AbsolutePath);
+                    byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == Root ? page : "");
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
             });
-        }
-
-        internal bool Saw(string path)
-        {
-            lock (Requested)
-                return Requested.Contains(path);
         }
 
         public void Dispose() => listener.Close();
@@ -57,38 +49,30 @@ public class ReadingFormTests
         return port;
     }
 
-    // Runs the form as Main does; step is polled on the UI thread until it returns true, then
-    // the form is closed.
-    private static void Run(Form form, Func<bool> step)
+    // Runs the form as Main does and closes it once step, polled on the UI thread, returns true.
+    private static ReadingForm Run(string url, Func<ReadingForm, bool> step, string profile = "profile")
     {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        using var form = new ReadingForm(new SessionBoundary(url + Root), profile);
+        using var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
         DateTime deadline = DateTime.Now.AddSeconds(30);
         timer.Tick += (_, _) =>
         {
-            if (step() || DateTime.Now > deadline)
+            if (step(form) || DateTime.Now > deadline)
                 form.Close();
         };
-        timer.Start();
         Application.Run(form);
-        timer.Dispose();
+        return form;
     }
 
     [Fact]
     public void ShowsThePublicationWithinTheSession()
     {
-        string root = $"/reader/{Token}/", asset = $"/proof-content/{Token}/cover.png";
-        using var server = new Server(new()
-        {
-            [root] = $"<link href=\"reader.css\"><img src=\"/secret.txt\"><iframe src=\"/elsewhere/frame.html\"></iframe><img src=\"{asset}\">",
-            [root + "reader.css"] = "body {}",
-            [asset] = "png"
-        });
+        using var server = new Server($"<link href='reader.css'><img src='/secret.txt'><iframe src='/elsewhere/frame.html'></iframe><img src='{Asset}'>");
         string profile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        using var form = new ReadingForm(new SessionBoundary(server.Root), profile);
 
-        Run(form, () => server.Saw(asset));
+        ReadingForm form = Run(server.Url, _ => server.Requested.Contains(Asset), profile);
 
-        Assert.Equal(new[] { root, root + "reader.css", asset }, server.Requested);
+        Assert.Equal(new[] { Root, Root + "reader.css", Asset }, server.Requested);
         Assert.True(Directory.Exists(profile));
         Assert.False(form.Failed);
     }
@@ -96,39 +80,38 @@ public class ReadingFormTests
     [Fact]
     public void FollowsThePagesFullscreen()
     {
-        using var server = new Server(new() { [$"/reader/{Token}/"] = "page" });
-        using var form = new ReadingForm(new SessionBoundary(server.Root), Path.GetTempPath());
-        var seen = new List<(FormBorderStyle, FormWindowState)>();
+        using var server = new Server("page");
+        var borders = new List<FormBorderStyle>();
+        FormWindowState state = FormWindowState.Minimized;
 
-        Run(form, () =>
+        Run(server.Url, form =>
         {
-            if (form.Controls[0].Controls.Count == 0)
-                return false;
             // A double-click in the stand-in's view is the page entering or leaving fullscreen.
-            Control page = form.Controls[0].Controls[0];
+            Control? page = form.Controls[0].Controls.Cast<Control>().FirstOrDefault();
             MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            if (page is null)
+                return false;
             doubleClick.Invoke(page, new object[] { EventArgs.Empty });
-            seen.Add((form.FormBorderStyle, form.WindowState));
-            typeof(ReadingForm).GetMethod("SetFullscreen", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(form, new object[] { true });
+            borders.Add(form.FormBorderStyle);
+            typeof(ReadingForm).GetMethod("SetFullscreen", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { true });
             doubleClick.Invoke(page, new object[] { EventArgs.Empty });
-            seen.Add((form.FormBorderStyle, form.WindowState));
+            borders.Add(form.FormBorderStyle);
+            state = form.WindowState;
             return true;
         });
 
         // Xvfb runs no window manager to maximize the window, so fullscreen shows in the border here.
-        Assert.Equal(FormBorderStyle.None, seen[0].Item1);
-        Assert.Equal((FormBorderStyle.Sizable, FormWindowState.Normal), seen[1]);
+        Assert.Equal("None Sizable", string.Join(" ", borders));
+        Assert.Equal(FormWindowState.Normal, state);
     }
 
     [Fact]
     public void WarnsOnceAndClosesWhenNothingAnswers()
     {
-        using var form = new ReadingForm(new SessionBoundary($"http://127.0.0.1:{FreePort()}/reader/{Token}/"), Path.GetTempPath());
         var warnings = new HashSet<Form>();
 
         // Under Mono the message box is a form of its own, so it is closed from here.
-        Run(form, () =>
+        ReadingForm form = Run($"http://127.0.0.1:{FreePort()}", form =>
         {
             foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
             {
@@ -146,21 +129,19 @@ public class ReadingFormTests
     [Fact]
     public void ProgramExitsNormallyWhenItsInputEnds()
     {
-        using var server = new Server(new() { [$"/reader/{Token}/"] = "page" });
-        var start = new ProcessStartInfo("mono", "Reader.exe")
+        using var server = new Server("page");
+        using Process reader = Process.Start(new ProcessStartInfo("mono", "Reader.exe")
         {
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false,
             RedirectStandardInput = true
-        };
-        using Process reader = Process.Start(start)!;
+        })!;
 
-        reader.StandardInput.WriteLine($"{{\"Url\":\"{server.Root}\",\"Profile\":\"{Path.GetTempPath()}\"}}");
-        SpinWait.SpinUntil(() => server.Saw($"/reader/{Token}/"), 30000);
+        reader.StandardInput.WriteLine($"{{\"Url\":\"{server.Url + Root}\",\"Profile\":\"profile\"}}");
+        Assert.True(SpinWait.SpinUntil(() => server.Requested.Contains(Root), 30000));
         reader.StandardInput.Close();
 
         Assert.True(reader.WaitForExit(30000));
-        Assert.True(server.Saw($"/reader/{Token}/"));
         Assert.Equal(0, reader.ExitCode);
     }
 }
