@@ -6,12 +6,6 @@ public class SessionBoundaryTests
 
     private readonly SessionBoundary boundary = new(Root);
 
-    [Fact]
-    public void AcceptsTheReaderRoot()
-    {
-        Assert.Equal(Root, boundary.Controller.AbsoluteUri);
-    }
-
     [Theory]
     [InlineData("https://127.0.0.1:5000/reader/" + Token + "/")]
     [InlineData("http://localhost:5000/reader/" + Token + "/")]
@@ -30,6 +24,7 @@ public class SessionBoundaryTests
     [Fact]
     public void NavigatesToTheRootOnly()
     {
+        Assert.Equal(Root, boundary.Controller.AbsoluteUri);
         Assert.True(boundary.ControllerNavigation(Root));
         Assert.False(boundary.ControllerNavigation(Root + "#top"));
         Assert.False(boundary.ControllerNavigation(Root + "?a=1"));
