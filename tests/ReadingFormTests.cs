@@ -67,7 +67,7 @@ public class ReadingFormTests
     [Fact]
     public void ShowsThePublicationWithinTheSession()
     {
-        using var server = new Server($"<link href='reader.css'><img src='/secret.txt'><iframe src='/elsewhere/frame.html'></iframe><img src='{Asset}'>");
+        using var server = new Server($"<link href='reader.css'><img src='/secret.txt'><iframe src='info'></iframe><img src='{Asset}'>");
         string profile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
         ReadingForm form = Run(server.Url, _ => server.Requested.Contains(Asset), profile);
