@@ -88,9 +88,9 @@ public class ReadingFormTests
         {
             // A double-click in the stand-in's view is the page entering or leaving fullscreen.
             Control? page = form.Controls[0].Controls.Cast<Control>().FirstOrDefault();
-            MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
             if (page is null)
                 return false;
+            MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
             doubleClick.Invoke(page, new object[] { EventArgs.Empty });
             borders.Add(form.FormBorderStyle);
             typeof(ReadingForm).GetMethod("SetFullscreen", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { true });
